@@ -24,7 +24,7 @@ public sealed class UiBundleWorker(
             if (!OperatingSystem.IsWindows()) return;
             // The UI folder must be protected before any bundle is applied; if that fails, the
             // worker stops and no bundle is ever written.
-            ProtectedFolder.Ensure(AgentPaths.Ui, inherit: true);
+            ProtectedFolder.Ensure(AgentPaths.Ui, usersRead: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -24,7 +24,7 @@ public sealed class UpdateWorker(UpdateCommandHandler updates, ShellHub hub, Upd
         {
             if (!OperatingSystem.IsWindows()) return;
             // Without a protected updates folder, no download or install ever starts.
-            ProtectedFolder.Ensure(AgentPaths.Updates);
+            ProtectedFolder.Ensure(AgentPaths.Updates, usersRead: false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -42,6 +42,12 @@ public enum PendingPowerStep
     Wait,
     Perform,
     Discard,
+    /// <summary>No pending action is recorded.</summary>
+    Missing,
+    /// <summary>The record cannot be read or names no action; it is dropped.</summary>
+    Incomplete,
+    /// <summary>The recorded action was handed to the power control.</summary>
+    Acted,
 }
 
 /// <summary>

@@ -18,12 +18,6 @@ public interface IPowerControl
     void Reboot(TimeSpan delay);
 }
 
-public interface IProcessTable
-{
-    IReadOnlyList<ProcessEntry> List();
-    void Kill(int pid);
-}
-
 public interface IUpdateInstaller
 {
     bool Running { get; }
