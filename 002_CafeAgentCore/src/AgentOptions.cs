@@ -17,4 +17,10 @@ public sealed class AgentOptions
 
     /// <summary>Overrides the detected MAC address reported to the control plane.</summary>
     public string? MacAddress { get; set; }
+
+    /// <summary>Where Wake-on-LAN packets go: the LAN broadcast, or 127.0.0.1 for a trial run.</summary>
+    public string WakeBroadcast { get; set; } = "255.255.255.255";
+
+    /// <summary>The UDP port of Wake-on-LAN packets (9, discard, by convention).</summary>
+    public int WakePort { get; set; } = 9;
 }
