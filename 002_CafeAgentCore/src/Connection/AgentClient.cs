@@ -16,8 +16,8 @@ public sealed class AgentClient(
     CommandDispatcher dispatcher,
     ILogger<AgentClient> logger)
 {
-    internal static readonly TimeSpan FirstRetry = TimeSpan.FromSeconds(1);
-    internal static readonly TimeSpan MaxRetry = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan FirstRetry = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan MaxRetry = TimeSpan.FromSeconds(60);
 
     // One send at a time: WebSocket allows a single outstanding send, and several workers send.
     private readonly SemaphoreSlim sending = new(1, 1);
@@ -40,7 +40,11 @@ public sealed class AgentClient(
                 // quickly, while a CP that stays away is asked less and less often.
                 if (await ConnectOnceAsync(ct)) wait = FirstRetry;
             }
-            catch (Exception e) when (!ct.IsCancellationRequested)
+            catch (Exception) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception e)
             {
                 logger.LogWarning("Control plane unreachable: {Message}", e.Message);
             }
@@ -89,11 +93,11 @@ public sealed class AgentClient(
             Scheme = server.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
         }.Uri;
         using WebSocket ws = await connect(uri, token, ct);
-        socket = ws;
-        logger.LogInformation("Connected to control plane {Uri}", uri);
-        StatusChanged?.Invoke(new AgentStatus(true));
         try
         {
+            socket = ws;
+            logger.LogInformation("Connected to control plane {Uri}", uri);
+            StatusChanged?.Invoke(new AgentStatus(true));
             await ReadAsync(ws, ct);
         }
         catch (Exception e) when (!ct.IsCancellationRequested)
