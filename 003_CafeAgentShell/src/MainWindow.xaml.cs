@@ -215,7 +215,7 @@ public partial class MainWindow : System.Windows.Window
         if (options.UiUrl is null)
             web.SetVirtualHostNameToFolderMapping(UiHost, options.UiFolder,
                 CoreWebView2HostResourceAccessKind.Deny);
-        web.AddWebResourceRequestedFilter("https://wallpaper.zenritia.local/*",
+        web.AddWebResourceRequestedFilter(LockWallpaper.Origin + "*",
             CoreWebView2WebResourceContext.All);
         web.WebResourceRequested += (_, e) =>
             e.Response = WallpaperResponse(web.Environment, e.Request);
