@@ -82,6 +82,7 @@ public static class LockFront
 
     private static string? Name(uint pid)
     {
+        if (pid == 0) return null;   // no window, or one already gone
         try
         {
             using var process = Process.GetProcessById((int)pid);

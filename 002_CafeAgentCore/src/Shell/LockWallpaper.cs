@@ -28,7 +28,7 @@ public sealed class LockWallpaper
         JsonNode? root;
         try { root = JsonNode.Parse(line); }
         catch (System.Text.Json.JsonException) { return line; }
-        if (root?["payload"] is not JsonObject payload
+        if (root is not JsonObject message || message["payload"] is not JsonObject payload
             || payload["wallpaper"] is not JsonValue value || !value.TryGetValue<string>(out var path))
             return line;
         if (exists(path))
@@ -40,12 +40,12 @@ public sealed class LockWallpaper
             payload["wallpaper"] = address;
         }
         else payload.Remove("wallpaper");
-        return root.ToJsonString();
+        return message.ToJsonString();
     }
 
     /// <summary>The file behind an address <see cref="Apply"/> handed out last; null for any other.</summary>
     public string? Resolve(string uri) =>
-        served is var (address, path) && string.Equals(uri, address, StringComparison.OrdinalIgnoreCase)
+        served is (var address, var path) && string.Equals(uri, address, StringComparison.OrdinalIgnoreCase)
             ? path : null;
 
     /// <summary>The Content-Type of a wallpaper file, by its extension.</summary>
