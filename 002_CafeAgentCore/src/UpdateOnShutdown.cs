@@ -9,8 +9,10 @@ namespace Cafe.Agent.Core;
 /// </summary>
 public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler updates, UpdateDownloader downloader,
     PendingPowerStore store, IUpdateInstaller installer, ILogger<UpdateOnShutdown> logger,
-    DiagnosticsLog diagnostics) : IPowerControl
+    DiagnosticsLog diagnostics, TimeProvider? clock = null) : IPowerControl
 {
+    private readonly TimeProvider time = clock ?? TimeProvider.System;
+
     /// <summary>How long an install may run before the recorded action is checked again.</summary>
     public static readonly TimeSpan InstallTimeout = TimeSpan.FromMinutes(10);
 
@@ -35,7 +37,7 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
         Task install;
         lock (gate)
         {
-            var now = DateTimeOffset.UtcNow;
+            var now = time.GetUtcNow();
             // A second request while one is pending replaces it: the latest word is the one carried out.
             if (busy)
             {
@@ -110,7 +112,7 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             // finds the gate open and goes on by itself.
             lock (gate)
             {
-                if (store.Apply(raw, DateTimeOffset.UtcNow, installer.Running, AgentVersion.Current, diagnostics)
+                if (store.Apply(raw, time.GetUtcNow(), installer.Running, AgentVersion.Current, diagnostics)
                     != PendingPowerStep.Wait)
                 {
                     busy = false;
