@@ -69,8 +69,9 @@ public sealed class UpdateCommandHandler : ICommandHandler
     /// </summary>
     public static bool Valid(UpdateOffer offer)
     {
-        if (offer is not { Version.Length: > 0 and <= 43, Sha256.Length: 64, Url.Length: > 0 }
-            || !offer.Version.Split('.').All(part => part.Length is > 0 and <= 9 && part.All(char.IsAsciiDigit))
+        // The version goes into file names and globs, so only digits and single dots may pass.
+        if (offer is not { Version.Length: > 0, Sha256.Length: 64, Url.Length: > 0 }
+            || !offer.Version.Split('.').All(part => part.Length > 0 && part.All(char.IsAsciiDigit))
             || !offer.Sha256.All(Uri.IsHexDigit)
             || !Uri.TryCreate(offer.Url, UriKind.Absolute, out var uri)
             || !(uri.Scheme == Uri.UriSchemeHttps || uri is { Scheme: "http", IsLoopback: true }))

@@ -47,12 +47,11 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             }
             var offer = updates.Offer;
             // An install the update worker started is waited out, so the machine never goes down mid-install.
-            var msi = installer.Running
-                ? null
-                : UpdatePolicy.ShouldPrepare(AgentVersion.Current, offer, downloader.LastAttempt())
-                    ? downloader.Prepared(offer)
-                    : null;
-            if (!installer.Running && msi is null)
+            var running = installer.Running;
+            var msi = !running && UpdatePolicy.ShouldPrepare(AgentVersion.Current, offer, downloader.LastAttempt())
+                ? downloader.Prepared(offer)
+                : null;
+            if (!running && msi is null)
             {
                 Hand(raw, action, delay);
                 return;
