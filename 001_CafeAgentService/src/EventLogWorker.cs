@@ -73,7 +73,7 @@ public sealed class EventLogWorker(DiagnosticsLog diagnostics, ILogger<EventLogW
     /// Who asked for the latest shutdown or restart within <paramref name="within"/> (event 1074's
     /// process and type), or null when nobody did.
     /// </summary>
-    public static string? LastShutdownBy(TimeSpan within)
+    internal static string? LastShutdownBy(TimeSpan within)
     {
         using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName,
             $"*[System[EventID={ShutdownInitiated} and TimeCreated[timediff(@SystemTime) <= {(long)within.TotalMilliseconds}]]]")

@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 namespace Cafe.Agent.Core;
 
 /// <summary>What one <c>--configure</c> command line asks for; null fields are left as they are.</summary>
-public sealed record ConfigureRequest(string? ServerUrl, string? AgentKey, bool? Kiosk, bool Remove);
+internal sealed record ConfigureRequest(string? ServerUrl, string? AgentKey, bool? Kiosk, bool Remove);
 
 /// <summary>
 /// <c>--configure</c>, run by the installer or staff from an elevated prompt:
@@ -13,7 +13,7 @@ public sealed record ConfigureRequest(string? ServerUrl, string? AgentKey, bool?
 /// </summary>
 public static class ConfigureCommand
 {
-    public const string Switch = "--configure";
+    private const string Switch = "--configure";
 
     private const string Usage =
         "Usage: --configure [--server-url URL] [--agent-key KEY] [--kiosk on|off] | --configure --remove";
@@ -25,7 +25,7 @@ public static class ConfigureCommand
     /// missing value, a server URL that is not absolute http(s), a kiosk value other than on/off,
     /// nothing to do, or <c>--remove</c> together with anything else.
     /// </summary>
-    public static ConfigureRequest? Parse(string[] args)
+    internal static ConfigureRequest? Parse(string[] args)
     {
         string? url = null, key = null;
         bool? kiosk = null;

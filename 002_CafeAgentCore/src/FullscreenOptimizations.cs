@@ -13,7 +13,7 @@ public static class FullscreenOptimizations
 {
     private const string Layers = @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers";
     private const string Flag = "DISABLEDXMAXIMIZEDWINDOWEDMODE";
-    public const string ShellExe = "Cafe.Agent.Shell.exe";
+    private const string ShellExe = "Cafe.Agent.Shell.exe";
 
     /// <summary>
     /// Sets the layer under <paramref name="root"/> (HKLM from the service, HKCU from the shell).

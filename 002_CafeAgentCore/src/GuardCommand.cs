@@ -6,7 +6,7 @@ namespace Cafe.Agent.Core;
 /// </summary>
 public static class GuardCommand
 {
-    public const string Switch = "--guard";
+    internal const string Switch = "--guard";
 
     public static bool Matches(string[] args) => args.Contains(Switch, StringComparer.OrdinalIgnoreCase);
 
@@ -16,7 +16,7 @@ public static class GuardCommand
     /// not, and start a stopped service. A stopping one is left alone — its old instance is still
     /// going away and a start would fail.
     /// </summary>
-    public static GuardAction Decide(GuardServiceState state, bool autoStart, bool installerBusy)
+    private static GuardAction Decide(GuardServiceState state, bool autoStart, bool installerBusy)
     {
         if (state == GuardServiceState.Missing || installerBusy) return GuardAction.None;
         var action = autoStart ? GuardAction.None : GuardAction.FixStartType;

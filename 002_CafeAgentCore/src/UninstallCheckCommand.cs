@@ -6,7 +6,7 @@ namespace Cafe.Agent.Core;
 /// </summary>
 public static class UninstallCheckCommand
 {
-    public const string Switch = "--uninstall-check";
+    private const string Switch = "--uninstall-check";
 
     public static bool Matches(string[] args) => args.Contains(Switch, StringComparer.OrdinalIgnoreCase);
 

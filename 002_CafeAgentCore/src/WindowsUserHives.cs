@@ -16,7 +16,7 @@ public sealed class WindowsUserHives : IUserHives
     private const string ProfileList = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
 
     /// <summary>The SIDs of the machine's user profiles (S-1-5-21-…; service profiles are left out).</summary>
-    public static IEnumerable<string> Profiles()
+    internal static IEnumerable<string> Profiles()
     {
         using var list = Registry.LocalMachine.OpenSubKey(ProfileList);
         return list?.GetSubKeyNames().Where(sid => sid.StartsWith("S-1-5-21-", StringComparison.Ordinal)).ToList()
