@@ -60,15 +60,14 @@ public class ShellPipeTests
              "notice hello 30 open", "close_apps", "chat hi", $"chat {OfflineText("chat")}" }, heard);
 
         Assert.True(await link.SendAsync("""{"type":"chat","payload":{"text":"to staff"}}"""));
-        await link.SendAliveAsync(locked: true, shown: false);
         Assert.True(await link.SendDiagAsync("webview_failed", "error", "gone"));
-        Assert.True(await Until(() => { lock (upstream) return upstream.Count == 2; }));
-        // alive stays in the hub; everything else goes upstream in order.
-        Assert.Equal(new[] { "chat", "diag" }, upstream.Select(m => m.Type));
-        Assert.Equal("to staff", upstream[0].Payload.GetProperty("text").GetString());
-        Assert.Equal("gone", upstream[1].Payload.GetProperty("message").GetString());
+        await link.SendAliveAsync(locked: true, shown: false);
+        // Lines are read in order, so once alive is in, the two before it have been handled:
+        // alive and diag stay in the hub, the chat goes upstream.
+        Assert.True(await Until(() => hub.LastAlive is not null));
+        Assert.Equal("to staff", Assert.Single(upstream).Payload.GetProperty("text").GetString());
         Assert.Contains(Environment.ProcessId, hub.AlivePids());
-        Assert.Equal((Environment.ProcessId, true, false), (hub.LastAlive!.Pid, hub.LastAlive.Locked, hub.LastAlive.Shown));
+        Assert.Equal(new ShellAlive(true, false), hub.LastAlive);
     }
 
     [Fact]

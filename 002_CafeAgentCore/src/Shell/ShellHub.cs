@@ -11,12 +11,13 @@ using Cafe.Agent.Core.Connection;
 namespace Cafe.Agent.Core.Shell;
 
 /// <summary>The last <c>alive</c> report heard from a shell.</summary>
-public sealed record ShellAlive(int Pid, bool Locked, bool Shown, DateTimeOffset At);
+public sealed record ShellAlive(bool Locked, bool Shown);
 
 /// <summary>
 /// Service side of the shell pipe. Every connected shell gets each published line; a shell that
 /// connects later first gets the latest status, session, screen and cached state. What the shells
-/// send comes out of <see cref="Upstream"/>, except their <c>alive</c> reports, which are kept here.
+/// send comes out of <see cref="Upstream"/>, except their <c>alive</c> and <c>diag</c> reports,
+/// which stay here.
 /// </summary>
 public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
 {
@@ -35,7 +36,7 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
     private ScreenInfo? screen;
     private ShellAlive? lastAlive;
 
-    /// <summary>What the shells send (chat, power requests, diagnostics, UI reports), except <c>alive</c>.</summary>
+    /// <summary>What the shells send for the control plane: the page's chat and power requests, UI reports.</summary>
     public event Action<AgentMessage>? Upstream;
 
     /// <summary>The session last published, or <see cref="SessionInfo.None"/>.</summary>
@@ -172,8 +173,9 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
 
     /// <summary>
     /// The service runs as SYSTEM and the shell as the interactive user, who would get read access
-    /// only by default. Users may also create instances (write access includes it for pipes); the
-    /// shell's <see cref="PipeServerTrust"/> is what keeps it off a pipe that is not the agent's.
+    /// only by default. Users get no right to create instances, so none can join the agent's; a
+    /// pipe of the name made before the agent's is what the shell's <see cref="PipeServerTrust"/>
+    /// keeps it off.
     /// </summary>
     [SupportedOSPlatform("windows")]
     private NamedPipeServerStream CreateSecured()
@@ -243,20 +245,33 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
         {
             if (message.Payload.ValueKind != JsonValueKind.Object
                 || !message.Payload.TryGetProperty("pid", out var pid) || !pid.TryGetInt32(out var id)) return;
-            var report = new ShellAlive(id, Flag(message.Payload, "locked"), Flag(message.Payload, "shown"),
-                DateTimeOffset.UtcNow);
             using var _ = gate.EnterScope();
-            alive[id] = report.At;
-            lastAlive = report;
+            alive[id] = DateTimeOffset.UtcNow;
+            lastAlive = new ShellAlive(Flag(message.Payload, "locked"), Flag(message.Payload, "shown"));
             return;
         }
         if (message.Type == ShellProtocol.Diag)
-            logger.LogInformation("Shell reports {Diag}", message.Payload.GetRawText());
+        {
+            // The shell's own events go to the service log. Sent on, one the control plane could
+            // not take would come back to the customer's screen as an offline answer.
+            var level = Text(message.Payload, "level") switch
+            {
+                "error" => LogLevel.Error,
+                "warn" => LogLevel.Warning,
+                _ => LogLevel.Information,
+            };
+            logger.Log(level, "Shell reports {Kind}: {Message}", Text(message.Payload, "kind"), Text(message.Payload, "message"));
+            return;
+        }
         Upstream?.Invoke(message);
     }
 
     private static bool Flag(JsonElement payload, string name) =>
         payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
+
+    private static string? Text(JsonElement payload, string name) =>
+        payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value)
+        && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     /// <summary>Caller holds the lock.</summary>
     private void SetSession(SessionInfo value)

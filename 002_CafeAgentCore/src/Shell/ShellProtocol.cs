@@ -11,9 +11,9 @@ namespace Cafe.Agent.Core.Shell;
 /// </summary>
 public static class ShellProtocol
 {
-    public const string Status = "status";
-    public const string Alive = "alive";
-    public const string Diag = "diag";
+    internal const string Status = "status";
+    internal const string Alive = "alive";
+    internal const string Diag = "diag";
 
     /// <summary>How often a shell says it is alive; the hub counts a shell alive for a few of these.</summary>
     public static readonly TimeSpan AliveEvery = TimeSpan.FromSeconds(10);
@@ -42,11 +42,11 @@ public static class ShellProtocol
 /// </summary>
 public static class ChatRelay
 {
-    public const string Chat = "chat";
+    internal const string Chat = "chat";
     /// <summary>The page asks to shut down or restart the PC: <c>{"action":"shutdown"|"reboot"}</c>.</summary>
-    public const string PowerRequest = "power_request";
+    internal const string PowerRequest = "power_request";
     /// <summary>The service's answer to a request that did not reach the control plane.</summary>
-    public const string OfflineType = "offline";
+    internal const string OfflineType = "offline";
 
     /// <summary>The page message types the shell forwards to the service.</summary>
     public static readonly IReadOnlySet<string> Upstream = new HashSet<string> { Chat, PowerRequest };

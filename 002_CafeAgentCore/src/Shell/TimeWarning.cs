@@ -7,9 +7,9 @@ namespace Cafe.Agent.Core.Shell;
 public static class TimeWarning
 {
     /// <summary>The countdown starts this long before the end.</summary>
-    public static readonly TimeSpan CountdownFrom = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan CountdownFrom = TimeSpan.FromMinutes(5);
     /// <summary>The warning turns urgent this long before the end.</summary>
-    public static readonly TimeSpan UrgentFrom = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan UrgentFrom = TimeSpan.FromMinutes(1);
 
     /// <summary>
     /// The warning for <paramref name="session"/> <paramref name="elapsed"/> after it was received,
