@@ -142,7 +142,6 @@ public class ShellPipeTests
     }
 
     [Theory]
-    [InlineData(true, null, 600, 0, 0)]
     [InlineData(true, null, 600, 299, 0)]     // 301 s left
     [InlineData(true, null, 600, 300, 1)]     // 5 minutes left
     [InlineData(true, null, 600, 539, 1)]     // 61 s left

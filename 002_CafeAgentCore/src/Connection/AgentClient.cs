@@ -26,6 +26,7 @@ public sealed class AgentClient(
     /// <summary>Raised with Connected = true once the socket is open, and false once it is lost.</summary>
     public event Action<AgentStatus>? StatusChanged;
 
+    /// <summary>Whether the socket is open now (the health report is sent only then).</summary>
     public bool Connected => socket?.State == WebSocketState.Open;
 
     /// <summary>Connects and reconnects until <paramref name="ct"/> is cancelled; never throws otherwise.</summary>

@@ -133,6 +133,14 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
                 {
                     await pipe.WaitForConnectionAsync(ct);
                 }
+                catch (IOException ex)
+                {
+                    // A client that hung up before it was taken (Windows: ERROR_NO_DATA) costs only
+                    // this instance; anyone may connect, so it must not end the service.
+                    await pipe.DisposeAsync();
+                    logger.LogDebug("Shell pipe {Name}: {Message}", pipeName, ex.Message);
+                    continue;
+                }
                 catch
                 {
                     await pipe.DisposeAsync();
