@@ -63,9 +63,10 @@ public class ShellPipeTests
         Assert.True(await link.SendDiagAsync("webview_failed", "error", "gone"));
         await link.SendAliveAsync(locked: true, shown: false);
         // Lines are read in order, so once alive is in, the two before it have been handled:
-        // alive and diag stay in the hub, the chat goes upstream.
+        // alive stays in the hub, the chat and the diag go upstream.
         Assert.True(await Until(() => hub.LastAlive is not null));
-        Assert.Equal("to staff", Assert.Single(upstream).Payload.GetProperty("text").GetString());
+        Assert.Equal(new[] { "chat", "diag" }, upstream.Select(m => m.Type));
+        Assert.Equal("to staff", upstream[0].Payload.GetProperty("text").GetString());
         Assert.Contains(Environment.ProcessId, hub.AlivePids());
         Assert.Equal(new ShellAlive(true, false), hub.LastAlive);
     }

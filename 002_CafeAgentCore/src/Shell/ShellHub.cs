@@ -16,8 +16,7 @@ public sealed record ShellAlive(bool Locked, bool Shown);
 /// <summary>
 /// Service side of the shell pipe. Every connected shell gets each published line; a shell that
 /// connects later first gets the latest status, session, screen and cached state. What the shells
-/// send comes out of <see cref="Upstream"/>, except their <c>alive</c> and <c>diag</c> reports,
-/// which stay here.
+/// send comes out of <see cref="Upstream"/>, except their <c>alive</c> reports, which are kept here.
 /// </summary>
 public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
 {
@@ -36,7 +35,7 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
     private ScreenInfo? screen;
     private ShellAlive? lastAlive;
 
-    /// <summary>What the shells send for the control plane: the page's chat and power requests, UI reports.</summary>
+    /// <summary>What the shells send (chat, power requests, diagnostics, UI reports), except <c>alive</c>.</summary>
     public event Action<AgentMessage>? Upstream;
 
     /// <summary>The session last published, or <see cref="SessionInfo.None"/>.</summary>
@@ -260,8 +259,7 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
         }
         if (message.Type == ShellProtocol.Diag)
         {
-            // The shell's own events go to the service log. Sent on, one the control plane could
-            // not take would come back to the customer's screen as an offline answer.
+            // The shell's own events also go to the service log, at the level they name.
             var level = Text(message.Payload, "level") switch
             {
                 "error" => LogLevel.Error,
@@ -269,7 +267,6 @@ public sealed class ShellHub(ILogger<ShellHub> logger, string pipeName)
                 _ => LogLevel.Information,
             };
             logger.Log(level, "Shell reports {Kind}: {Message}", Text(message.Payload, "kind"), Text(message.Payload, "message"));
-            return;
         }
         Upstream?.Invoke(message);
     }
