@@ -20,7 +20,8 @@ public sealed class UpdateTests : IDisposable
     [Fact]
     public async Task Offer_is_predownloaded_into_the_updates_folder_from_the_url_when_the_mirror_fails()
     {
-        using var server = new Loopback(Files(new() { ["/pkg.msi"] = msi }));
+        // The mirror serves a stale copy: its digest does not match.
+        using var server = new Loopback(Files(new() { ["/pkg.msi"] = msi, ["/mirror.msi"] = msi[..5000] }));
         var handler = await Offered(server.Url + "pkg.msi", server.Url + "mirror.msi");
         var downloader = Downloader();
         var offer = handler.Offer;
@@ -39,7 +40,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task Downloader_resumes_with_range_drops_a_bad_digest_and_defers_when_busy()
+    public async Task Downloader_resumes_with_range_drops_a_bad_digest_and_defers_while_the_mirror_is_busy()
     {
         using var server = new Loopback(Files(new() { ["/pkg.msi"] = msi, ["/bad.msi"] = msi[..5000] }));
         File.WriteAllBytes(Path.Combine(dir, $"CafeAgent-9.0.1-{Sha(msi)[..16]}.part"), msi[..1000]);
@@ -52,11 +53,17 @@ public sealed class UpdateTests : IDisposable
         Assert.Empty(Directory.GetFiles(dir, "*.part"));
         Assert.True(bad.Deferred(DateTimeOffset.UtcNow + UpdateDownloader.FailureRetryMin - TimeSpan.FromSeconds(5)));
 
-        var busy = Downloader();
-        var e = await Assert.ThrowsAsync<UpdateServerBusyException>(() => busy.DownloadAsync(Offer(server.Url + "busy"), default));
+        var clock = new Clock();
+        var busy = new UpdateDownloader(new HttpClient(), dir, NullLogger.Instance, clock: clock);
+        var offer = Offer(server.Url + "pkg.msi", "9.0.3") with { MirrorUrl = server.Url + "busy" };
+        var e = await Assert.ThrowsAsync<UpdateServerBusyException>(() => busy.DownloadAsync(offer, default));
         Assert.Equal(TimeSpan.FromSeconds(120), e.RetryAfter);
-        Assert.True(busy.Deferred(DateTimeOffset.UtcNow + TimeSpan.FromSeconds(100)));
-        Assert.False(busy.Deferred(DateTimeOffset.UtcNow + TimeSpan.FromSeconds(130)));
+        Assert.True(busy.Deferred(clock.Now + TimeSpan.FromSeconds(100)));
+        Assert.False(busy.Deferred(clock.Now + TimeSpan.FromSeconds(130)));
+        // Busy past its limit, the mirror is passed over for the offer's URL.
+        clock.Now += busy.MirrorBusyLimit;
+        Assert.Equal(msi, File.ReadAllBytes(await busy.DownloadAsync(offer, default)));
+        Assert.Equal(offer.Url, busy.LastSource);
     }
 
     [Theory]

@@ -95,15 +95,27 @@ public static class WindowsInstaller
 {
     /// <summary>
     /// Another install is running: Windows Installer holds the global <c>_MSIExecute</c> mutex for
-    /// the whole execution of any package.
+    /// the whole execution of any package. Only an owner counts: that it is held is what the
+    /// installer promises, not that the object is gone when no package runs.
     /// </summary>
     public static bool Busy()
     {
         try
         {
             if (!Mutex.TryOpenExisting(@"Global\_MSIExecute", out var mutex)) return false;
-            mutex.Dispose();
-            return true;
+            using (mutex)
+            {
+                try
+                {
+                    if (!mutex.WaitOne(0)) return true;
+                }
+                catch (AbandonedMutexException)
+                {
+                    // Its owner died: the wait handed ownership over all the same.
+                }
+                mutex.ReleaseMutex();
+                return false;
+            }
         }
         catch (UnauthorizedAccessException)
         {

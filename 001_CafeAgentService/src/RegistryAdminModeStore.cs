@@ -10,18 +10,22 @@ namespace Cafe.Agent.Service;
 /// uninstall, and it outlives the service.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class RegistryAdminModeStore(RegistryKey root, string subKey) : IAdminModeStore
+public sealed class RegistryAdminModeStore : IAdminModeStore
 {
-    public const string SubKey = @"SOFTWARE\Policies\CafeAgent";
-    public const string Value = "AdminMode";
+    private const string SubKey = @"SOFTWARE\Policies\CafeAgent";
+    private const string Value = "AdminMode";
 
-    public static RegistryAdminModeStore Machine() => new(Registry.LocalMachine, SubKey);
+    private RegistryAdminModeStore()
+    {
+    }
+
+    public static RegistryAdminModeStore Machine() => new();
 
     public bool Load()
     {
         try
         {
-            using RegistryKey? key = root.OpenSubKey(subKey);
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(SubKey);
             return key?.GetValue(Value) is int n && n != 0;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -32,7 +36,7 @@ public sealed class RegistryAdminModeStore(RegistryKey root, string subKey) : IA
 
     public void Save(bool enabled)
     {
-        using RegistryKey key = root.CreateSubKey(subKey, writable: true);
+        using RegistryKey key = Registry.LocalMachine.CreateSubKey(SubKey, writable: true);
         key.SetValue(Value, enabled ? 1 : 0, RegistryValueKind.DWord);
     }
 }

@@ -11,20 +11,15 @@ namespace Cafe.Agent.Service;
 [SupportedOSPlatform("windows")]
 public sealed class UninstallEntry
 {
-    public const string Product = "CafeAgent";
+    private const string Product = "CafeAgent";
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
     private const string Hidden = "SystemComponent";
 
-    private readonly RegistryHive hive;
-    private readonly string product;
-
-    private UninstallEntry(RegistryHive hive, string product)
+    private UninstallEntry()
     {
-        this.hive = hive;
-        this.product = product;
     }
 
-    public static UninstallEntry Machine() => new(RegistryHive.LocalMachine, Product);
+    public static UninstallEntry Machine() => new();
 
     /// <summary>Shows or hides the entries; the number of entries that changed.</summary>
     public int SetVisible(bool visible)
@@ -34,14 +29,14 @@ public sealed class UninstallEntry
         // to change, so nothing is counted twice.
         foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
-            using RegistryKey root = RegistryKey.OpenBaseKey(hive, view);
+            using RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
             using RegistryKey? uninstall = root.OpenSubKey(UninstallKey);
             if (uninstall is null) continue;
             foreach (string name in uninstall.GetSubKeyNames())
             {
                 using RegistryKey? entry = uninstall.OpenSubKey(name);
                 if (entry?.GetValue("DisplayName") is not string display
-                    || !display.StartsWith(product, StringComparison.OrdinalIgnoreCase))
+                    || !display.StartsWith(Product, StringComparison.OrdinalIgnoreCase))
                     continue;
                 bool hidden = entry.GetValue(Hidden) is int n && n == 1;
                 if (hidden != visible) continue;

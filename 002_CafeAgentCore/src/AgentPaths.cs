@@ -3,6 +3,7 @@ namespace Cafe.Agent.Core;
 /// <summary>The agent's machine-wide folders under %ProgramData%\CafeAgent.</summary>
 public static class AgentPaths
 {
+    /// <summary>%ProgramData%\CafeAgent itself.</summary>
     public static string Root { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CafeAgent");
 

@@ -5,9 +5,9 @@ public sealed partial class UpdateDownloader
     /// <summary>
     /// The fetch policy around one transfer. A LAN mirror named by the offer goes first, unless
     /// it has answered busy for this version for longer than <see cref="MirrorBusyLimit"/>; a
-    /// mirror that cannot be reached gives way to the offer's URL at once. A busy answer defers
-    /// the next attempt by the server's Retry-After, any other failure by a random
-    /// 5–15 minutes, so a fleet of machines does not retry in step.
+    /// mirror that cannot be reached or serves the wrong bytes gives way to the offer's URL at
+    /// once. A busy answer defers the next attempt by the server's Retry-After, any other failure
+    /// by a random 5–15 minutes, so a fleet of machines does not retry in step.
     /// </summary>
     private async Task<string> FetchAsync(UpdateOffer offer, long? maxBytesPerSecond, CancellationToken ct)
     {
@@ -27,16 +27,20 @@ public sealed partial class UpdateDownloader
                 }
                 catch (UpdateServerBusyException e)
                 {
+                    // Read after the answer: a mirror's queue may have held the request for minutes.
+                    var at = time.GetUtcNow();
                     // The busy spell keeps its start across answers, so the limit counts from the
                     // first one.
-                    var since = mirrorBusy is { } earlier && earlier.Version == offer.Version ? earlier.Since : now;
+                    var since = mirrorBusy is { } earlier && earlier.Version == offer.Version ? earlier.Since : at;
                     mirrorBusy = new MirrorBusy(offer.Version, since,
-                        now + Clamp(e.RetryAfter ?? MirrorBusyRetry, MirrorBusyRetry, FailureRetryMax));
+                        at + Clamp(e.RetryAfter ?? MirrorBusyRetry, MirrorBusyRetry, FailureRetryMax));
                     retryAt = mirrorBusy.RetryAt;
                     throw;
                 }
-                catch (Exception e) when (e is HttpRequestException or IOException && !ct.IsCancellationRequested)
+                catch (Exception e) when (e is HttpRequestException or IOException or InvalidDataException
+                                          && !ct.IsCancellationRequested)
                 {
+                    // A stale or broken mirror copy must not hold the update back: the URL is the source.
                     _logger.LogWarning("Agent update {Version}: mirror failed ({Message}), using the server",
                         offer.Version, e.Message);
                 }
@@ -48,14 +52,21 @@ public sealed partial class UpdateDownloader
         }
         catch (UpdateServerBusyException e)
         {
-            if (retryAt <= now) retryAt = now + Clamp(e.RetryAfter ?? BusyRetry, MirrorBusyRetry, FailureRetryMax);
+            // A busy mirror has already set the deferral; the clock is read after the transfer,
+            // which may have run for a long while before it failed.
+            var at = time.GetUtcNow();
+            if (retryAt <= at)
+            {
+                retryAt = at + Clamp(e.RetryAfter ?? BusyRetry, MirrorBusyRetry, FailureRetryMax);
+            }
             _diagnostics?.Record("update_download", "warn", $"Agent update {offer.Version}: server busy",
                 $"retry at {retryAt:O}");
             throw;
         }
         catch (Exception e) when (!ct.IsCancellationRequested)
         {
-            retryAt = now + FailureRetryMin + (FailureRetryMax - FailureRetryMin) * Random.Shared.NextDouble();
+            retryAt = time.GetUtcNow() + FailureRetryMin
+                + (FailureRetryMax - FailureRetryMin) * Random.Shared.NextDouble();
             _diagnostics?.Record("update_download", "error", $"Agent update {offer.Version} download failed",
                 $"{e.GetType().Name}: {e.Message}");
             throw;

@@ -58,6 +58,9 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             }
             try
             {
+                // The attempt is counted before the action is recorded: a failure of either then
+                // leaves no record behind that a later agent would carry out a second time.
+                if (msi is not null) downloader.RecordAttempt(offer!, now);
                 store.Record(action, delay, now);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -71,7 +74,6 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             busy = true;
             if (msi is not null)
             {
-                downloader.RecordAttempt(offer!, now);
                 diagnostics.Record("update_shutdown", "info",
                     $"Agent update {offer!.Version} installs before the {action}");
                 logger.LogWarning("Installing agent update {Version} before the {Action}", offer.Version, action);

@@ -16,8 +16,17 @@ public sealed class UpdateRunner(UpdateCommandHandler updates, UpdateDownloader 
         // The session is asked last, right before msiexec would take the service down.
         if (msi is null || sessionActive()) return UpdateTick.Skipped;
 
-        // Recorded before the install, so an install that kills this process still counts.
-        downloader.RecordAttempt(offer, now);
+        // Recorded before the install, so an install that kills this process still counts; an
+        // attempt that cannot be counted is not made, or the cap could never stop it.
+        try
+        {
+            downloader.RecordAttempt(offer, now);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            logger.LogWarning("Agent update {Version}: cannot record the attempt: {Message}", offer.Version, e.Message);
+            return UpdateTick.Failed;
+        }
         logger.LogWarning("Installing agent update {Version} from {Package}", offer.Version, msi);
         if (install(msi, offer)) return UpdateTick.Installing;
         logger.LogWarning("Agent update {Version} could not be started", offer.Version);
