@@ -55,23 +55,28 @@ public sealed class MsiInstaller(ILogger<MsiInstaller> logger) : IUpdateInstalle
             UseShellExecute = false,
             CreateNoWindow = true,
         };
-        try
+        Process? started;
+        lock (gate)
         {
-            var started = Process.Start(start);
-            lock (gate)
+            // The update worker and update-on-shutdown may reach for the package at the same
+            // moment: the second joins the msiexec already running instead of starting one that
+            // fails with 1618 and takes the first one's place in Running.
+            if (process is { HasExited: false } running) return running;
+            try
             {
-                process?.Dispose();
-                process = started;
+                started = Process.Start(start);
             }
-            logger.LogWarning("msiexec started for agent update {Version} (log {Log})", offer.Version, log);
-            return started;
+            catch (Win32Exception e)
+            {
+                // The attempt is already counted, so a machine that cannot start msiexec stops trying.
+                logger.LogError("Cannot start msiexec for agent update {Version}: {Message}", offer.Version, e.Message);
+                return null;
+            }
+            process?.Dispose();
+            process = started;
         }
-        catch (Win32Exception e)
-        {
-            // The attempt is already counted, so a machine that cannot start msiexec stops trying.
-            logger.LogError("Cannot start msiexec for agent update {Version}: {Message}", offer.Version, e.Message);
-            return null;
-        }
+        logger.LogWarning("msiexec started for agent update {Version} (log {Log})", offer.Version, log);
+        return started;
     }
 
     private static async Task<bool> ExitAsync(Process running, TimeSpan timeout)

@@ -14,7 +14,7 @@ public sealed class GameScanCommandHandler(
     ILogger<GameScanCommandHandler> logger) : ICommandHandler
 {
     public const string Type = "games_scan";
-    public const string Result = "games_scan_result";
+    private const string Result = "games_scan_result";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

@@ -13,7 +13,7 @@ public sealed class PendingPowerStore(string path)
     public static readonly TimeSpan StartGrace = TimeSpan.FromMinutes(1);
 
     /// <summary>A record older than this belongs to a machine that has long since gone down some other way.</summary>
-    public static readonly TimeSpan MaxAge = TimeSpan.FromHours(1);
+    private static readonly TimeSpan MaxAge = TimeSpan.FromHours(1);
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -31,7 +31,7 @@ public sealed class PendingPowerStore(string path)
     }
 
     /// <summary>What to do with a record: wait while an install may still run, drop a stale one, else perform it.</summary>
-    public static PendingPowerStep Decide(DateTimeOffset at, string fromVersion, DateTimeOffset now,
+    private static PendingPowerStep Decide(DateTimeOffset at, string fromVersion, DateTimeOffset now,
         bool installerBusy, string agentVersion)
     {
         if (now - at > MaxAge) return PendingPowerStep.Discard;

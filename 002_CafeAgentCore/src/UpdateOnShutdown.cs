@@ -14,7 +14,7 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
     private readonly TimeProvider time = clock ?? TimeProvider.System;
 
     /// <summary>How long an install may run before the recorded action is checked again.</summary>
-    public static readonly TimeSpan InstallTimeout = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan InstallTimeout = TimeSpan.FromMinutes(10);
 
     /// <summary>How often a record that must still wait is looked at again.</summary>
     private static readonly TimeSpan Recheck = TimeSpan.FromSeconds(3);

@@ -33,7 +33,7 @@ public sealed partial class WakeCommandHandler(IWakeOnLan wake, ILogger<WakeComm
     /// The magic packet: six 0xFF bytes, then the MAC sixteen times (102 bytes). Null unless the
     /// MAC is six hex pairs, separated by ':' or '-' or not at all.
     /// </summary>
-    public static byte[]? Packet(string? mac)
+    private static byte[]? Packet(string? mac)
     {
         if (mac is null || !MacPattern().IsMatch(mac)) return null;
         byte[] address = Convert.FromHexString(mac.Replace(":", "").Replace("-", ""));

@@ -11,7 +11,7 @@ public static class GameScanner
     public const int MaxDepth = 8;
 
     /// <summary>Entries (files and folders) looked at per root before its walk stops.</summary>
-    public const int MaxEntries = 300_000;
+    private const int MaxEntries = 300_000;
 
     // Windows' own folders and the system's hidden stores hold no games and are large.
     private static readonly HashSet<string> Skipped = new(StringComparer.OrdinalIgnoreCase)
