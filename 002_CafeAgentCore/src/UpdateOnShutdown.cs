@@ -113,10 +113,21 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             // finds the gate open and goes on by itself.
             lock (gate)
             {
-                if (store.Apply(raw, time.GetUtcNow(), installer.Running, AgentVersion.Current, diagnostics)
-                    != PendingPowerStep.Wait)
+                try
                 {
+                    if (store.Apply(raw, time.GetUtcNow(), installer.Running, AgentVersion.Current, diagnostics)
+                        != PendingPowerStep.Wait)
+                    {
+                        busy = false;
+                        return;
+                    }
+                }
+                catch (Exception e)
+                {
+                    // Nobody observes this task: a power control that throws must not leave the gate
+                    // busy, parking every later request and the update worker for good.
                     busy = false;
+                    logger.LogError("Pending power action failed: {Message}", e.Message);
                     return;
                 }
             }

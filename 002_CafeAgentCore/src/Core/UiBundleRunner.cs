@@ -55,8 +55,9 @@ public sealed class UiBundleRunner(
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException
                                        or UnauthorizedAccessException or OperationCanceledException)
         {
-            // A bad build or an unreachable server is not asked again at every tick.
-            retryAt[offer.Version] = now + RetryAfter;
+            // A bad build or an unreachable server is not asked again at every tick; counted from
+            // the failure, since a download may run for minutes before it fails.
+            retryAt[offer.Version] = time.GetUtcNow() + RetryAfter;
             logger.LogWarning("Client UI bundle {Version} not prepared: {Message}", offer.Version, ex.Message);
             return;
         }
