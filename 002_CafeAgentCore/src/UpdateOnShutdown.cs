@@ -58,8 +58,8 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             }
             try
             {
-                // The attempt is counted before the action is recorded: a failure of either then
-                // leaves no record behind that a later agent would carry out a second time.
+                // Counted inside the try, before the record: a failure of either leaves neither the
+                // gate busy for good nor a record a later agent would carry out a second time.
                 if (msi is not null) downloader.RecordAttempt(offer!, now);
                 store.Record(action, delay, now);
             }

@@ -24,7 +24,8 @@ public sealed class UpdateRunner(UpdateCommandHandler updates, UpdateDownloader 
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            logger.LogWarning("Agent update {Version}: cannot record the attempt: {Message}", offer.Version, e.Message);
+            logger.LogWarning("Agent update {Version}: cannot record the attempt: {Message}",
+                offer.Version, e.Message);
             return UpdateTick.Failed;
         }
         logger.LogWarning("Installing agent update {Version} from {Package}", offer.Version, msi);

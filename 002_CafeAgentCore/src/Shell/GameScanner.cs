@@ -7,7 +7,7 @@ namespace Cafe.Agent.Core.Shell;
 /// </summary>
 public static class GameScanner
 {
-    /// <summary>Folder levels below a root that are searched (Steam's game\bin\win64 sits at 7).</summary>
+    /// <summary>Folder levels below a root that are searched (a launcher library's game\bin\win64 sits at 7).</summary>
     public const int MaxDepth = 8;
 
     /// <summary>Entries (files and folders) looked at per root before its walk stops.</summary>
