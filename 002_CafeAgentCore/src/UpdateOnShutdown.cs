@@ -14,7 +14,7 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
     private readonly TimeProvider time = clock ?? TimeProvider.System;
 
     /// <summary>How long an install may run before the recorded action is checked again.</summary>
-    public static readonly TimeSpan InstallTimeout = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan InstallTimeout = TimeSpan.FromMinutes(10);
 
     /// <summary>How often a record that must still wait is looked at again.</summary>
     private static readonly TimeSpan Recheck = TimeSpan.FromSeconds(3);
@@ -58,6 +58,9 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             }
             try
             {
+                // Counted inside the try, before the record: a failure of either leaves neither the
+                // gate busy for good nor a record a later agent would carry out a second time.
+                if (msi is not null) downloader.RecordAttempt(offer!, now);
                 store.Record(action, delay, now);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -71,7 +74,6 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             busy = true;
             if (msi is not null)
             {
-                downloader.RecordAttempt(offer!, now);
                 diagnostics.Record("update_shutdown", "info",
                     $"Agent update {offer!.Version} installs before the {action}");
                 logger.LogWarning("Installing agent update {Version} before the {Action}", offer.Version, action);
@@ -111,10 +113,21 @@ public sealed class UpdateOnShutdown(IPowerControl raw, UpdateCommandHandler upd
             // finds the gate open and goes on by itself.
             lock (gate)
             {
-                if (store.Apply(raw, time.GetUtcNow(), installer.Running, AgentVersion.Current, diagnostics)
-                    != PendingPowerStep.Wait)
+                try
                 {
+                    if (store.Apply(raw, time.GetUtcNow(), installer.Running, AgentVersion.Current, diagnostics)
+                        != PendingPowerStep.Wait)
+                    {
+                        busy = false;
+                        return;
+                    }
+                }
+                catch (Exception e)
+                {
+                    // Nobody observes this task: a power control that throws must not leave the gate
+                    // busy, parking every later request and the update worker for good.
                     busy = false;
+                    logger.LogError("Pending power action failed: {Message}", e.Message);
                     return;
                 }
             }
