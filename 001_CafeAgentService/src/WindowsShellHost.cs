@@ -28,7 +28,7 @@ public sealed class WindowsShellHost(string path) : IShellHost
     {
         var id = WTSGetActiveConsoleSessionId();
         // No token means nobody is signed in at the console (logon screen, or between users).
-        if (id == NoSession || !WTSQueryUserToken(id, out var token)) return null;
+        if (id == NoSession || Running(id) || !WTSQueryUserToken(id, out var token)) return null;
         try
         {
             if (!CreateEnvironmentBlock(out var environment, token, false))
@@ -52,6 +52,17 @@ public sealed class WindowsShellHost(string path) : IShellHost
             finally { DestroyEnvironmentBlock(environment); }
         }
         finally { CloseHandle(token); }
+    }
+
+    /// <summary>
+    /// Whether a shell already runs in the session: one that outlived a service restart has not
+    /// reconnected to the new hub yet when the launcher first looks, and a second kiosk must not start.
+    /// </summary>
+    private bool Running(uint id)
+    {
+        var shells = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+        try { return shells.Any(shell => shell.SessionId == id); }
+        finally { foreach (var shell in shells) shell.Dispose(); }
     }
 
     public ShellExitContext Context()

@@ -6,7 +6,10 @@ public sealed record ShellProcess(int Pid, Task<int> Exited);
 /// <summary>Where the shell runs: the interactive user's session on Windows.</summary>
 public interface IShellHost
 {
-    /// <summary>Starts the shell in the interactive session; null while no user is signed in there.</summary>
+    /// <summary>
+    /// Starts the shell in the interactive session; null while no user is signed in there, or while a
+    /// shell already runs there.
+    /// </summary>
     ShellProcess? Start();
 
     /// <summary>How the machine stood when the shell ended: uptime, logon, live games, who shut Windows down.</summary>
