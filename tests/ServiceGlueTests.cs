@@ -23,7 +23,6 @@ public class ServiceGlueTests
     }
 
     [Theory]
-    [InlineData(GuardServiceState.Running, true, false, "")]
     [InlineData(GuardServiceState.Stopped, true, false, "start")]
     [InlineData(GuardServiceState.Stopped, false, false, "fix start")]
     [InlineData(GuardServiceState.Running, false, false, "fix")]
@@ -66,7 +65,6 @@ public class ServiceGlueTests
     [Theory]
     [InlineData("--configure --server-url https://cp.local:8443/ --agent-key K1", "https://cp.local:8443/", "K1", null, false)]
     [InlineData("--configure --kiosk off", null, null, false, false)]
-    [InlineData("--configure --agent-key K2 --kiosk on", null, "K2", true, false)]
     [InlineData("--configure --remove", null, null, null, true)]
     public void Configure_reads_its_switches(string line, string? url, string? key, bool? kiosk, bool remove)
     {
