@@ -9,13 +9,11 @@ namespace Cafe.Agent.Shell;
 public sealed record ShellOptions(string UiFolder, bool Kiosk, Uri? UiUrl)
 {
     /// <summary>
-    /// Reads <c>--kiosk</c>, <c>--ui-folder PATH</c> and <c>--ui-url URL</c>; the folder defaults
-    /// to <c>ui</c> beside the exe. Anything else is ignored, so a stray argument never keeps the
-    /// kiosk from starting.
+    /// Reads <c>--kiosk</c> and <c>--ui-url URL</c>; the folder is <c>ui</c> beside the exe.
+    /// Anything else is ignored, so a stray argument never keeps the kiosk from starting.
     /// </summary>
     public static ShellOptions Parse(IReadOnlyList<string> args, string baseDirectory)
     {
-        var folder = Path.Combine(baseDirectory, "ui");
         var kiosk = false;
         Uri? url = null;
         for (var i = 0; i < args.Count; i++)
@@ -26,16 +24,12 @@ public sealed record ShellOptions(string UiFolder, bool Kiosk, Uri? UiUrl)
             case "--kiosk":
                 kiosk = true;
                 break;
-            case "--ui-folder" when value is not null:
-                folder = Path.GetFullPath(value);
-                i++;
-                break;
             case "--ui-url" when value is not null:
                 url = Uri.TryCreate(value, UriKind.Absolute, out var parsed) ? parsed : null;
                 i++;
                 break;
             }
         }
-        return new ShellOptions(folder, kiosk, url);
+        return new ShellOptions(Path.Combine(baseDirectory, "ui"), kiosk, url);
     }
 }
