@@ -35,7 +35,7 @@ public class ShellPipeTests
         hub.ForgetState("ui_bundle");
         var upstream = new List<AgentMessage>();
         hub.Upstream += m => { lock (upstream) upstream.Add(m); };
-        _ = hub.RunAsync(stop.Token);
+        var serving = hub.RunAsync(stop.Token);
 
         var link = Link(pipe);
         var heard = new List<string>();
@@ -69,6 +69,8 @@ public class ShellPipeTests
         Assert.Equal("to staff", upstream[0].Payload.GetProperty("text").GetString());
         Assert.Contains(Environment.ProcessId, hub.AlivePids());
         Assert.Equal(new ShellAlive(true, false), hub.LastAlive);
+        stop.Cancel();
+        await serving;
     }
 
     [Fact]
@@ -77,7 +79,7 @@ public class ShellPipeTests
         var pipe = PipeName();
         var hub = new ShellHub(NullLogger<ShellHub>.Instance, pipe);
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        _ = hub.RunAsync(stop.Token);
+        var serving = hub.RunAsync(stop.Token);
         using var leaving = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
         var first = Link(pipe);
         var second = Link(pipe);
@@ -95,6 +97,8 @@ public class ShellPipeTests
         hub.Publish(new AgentStatus(true));
         Assert.True(await Until(() => statuses[1] == 2));
         Assert.Equal(1, statuses[0]);
+        stop.Cancel();
+        await serving;
     }
 
     [Fact]
