@@ -113,10 +113,7 @@ public class ConnectionTests
 
         public Peer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Url = UpdateTests.FreeUrl();
             listener.Prefixes.Add(Url);
             listener.Start();
             _ = ServeAsync();

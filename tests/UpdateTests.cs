@@ -227,6 +227,16 @@ public sealed class UpdateTests : IDisposable
         await c.Response.OutputStream.WriteAsync(body.AsMemory(from));
     };
 
+    /// <summary>An http address on a loopback port that is free now.</summary>
+    internal static string FreeUrl()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        return url;
+    }
+
     private sealed class Loopback : IDisposable
     {
         private readonly HttpListener listener = new();
@@ -235,10 +245,7 @@ public sealed class UpdateTests : IDisposable
 
         public Loopback(Func<HttpListenerContext, Task> serve)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            Url = FreeUrl();
             listener.Prefixes.Add(Url);
             listener.Start();
             _ = Task.Run(async () =>
