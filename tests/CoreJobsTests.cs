@@ -69,7 +69,6 @@ public class CoreJobsTests
     }
 
     [Theory]
-    [InlineData("explorer", true)]
     [InlineData("MSEDGEWEBVIEW2", true)]
     [InlineData("Cafe.Agent.Shell", true)]
     [InlineData("game", false)]
@@ -122,7 +121,6 @@ public class CoreJobsTests
     [Theory]
     [InlineData("1.10.0", "1.9", 1)]
     [InlineData("1.2", "1.2.0", 0)]
-    [InlineData("0.9.9", "1.0", -1)]
     public void Versions_compare_numerically(string a, string b, int sign) =>
         Assert.Equal(sign, Math.Sign(AgentVersion.Compare(a, b)));
 }

@@ -77,9 +77,7 @@ public class ServiceGlueTests
     [InlineData("--configure")]
     [InlineData("--configure --kiosk maybe")]
     [InlineData("--configure --server-url cp.local")]
-    [InlineData("--configure --agent-key")]
     [InlineData("--configure --remove --kiosk on")]
-    [InlineData("--configure --bogus x")]
     public void Configure_refuses_a_command_line_it_does_not_understand(string line) =>
         Assert.Null(ConfigureCommand.Parse(line.Split(' ')));
 

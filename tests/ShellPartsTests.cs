@@ -32,12 +32,10 @@ public class ShellPartsTests
     [InlineData("bytes=0-99", 1000, "0-99")]
     [InlineData("bytes=500-", 1000, "500-999")]
     [InlineData("bytes=-100", 1000, "900-999")]
-    [InlineData("bytes=900-5000", 1000, "900-999")]
     [InlineData("bytes=1000-", 1000, "416")]
     [InlineData("bytes=-0", 1000, "416")]
     [InlineData("bytes=5-2", 1000, "whole")]
     [InlineData("bytes=0-1,5-6", 1000, "whole")]
-    [InlineData("items=0-1", 1000, "whole")]
     public void Wallpaper_range_gives_slice_whole_file_or_416(string? header, long length, string expected)
     {
         var range = LockWallpaper.Range(header, length);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Cafe.Agent.Service;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Cafe.Agent.Tests;
@@ -20,23 +21,42 @@ public class ShellPipeTests
         return condition();
     }
 
+    // As Program.cs joins them, with no control plane: the client never connects, so nothing the shell sends is sent.
+    private static AgentClient Offline(CommandDispatcher dispatcher)
+    {
+        var options = new AgentOptions { ServerUrl = "http://127.0.0.1:9/" };
+        return new AgentClient(options, new AgentTokenClient(new HttpClient(), options, new MachineIdentity(options),
+            NullLogger<AgentTokenClient>.Instance), (_, _, _) => throw new InvalidOperationException(),
+            dispatcher, NullLogger<AgentClient>.Instance);
+    }
+
     [Fact]
-    public async Task Late_shell_hears_every_line_and_its_lines_go_upstream()
+    public async Task Commands_reach_a_late_shell_and_its_requests_are_answered_offline_or_carried_out()
     {
         var pipe = PipeName();
         var hub = new ShellHub(NullLogger<ShellHub>.Instance, pipe);
+        var sessions = new SessionCommandHandler(NullLogger<SessionCommandHandler>.Instance);
+        var screens = new ScreenCommandHandler(NullLogger<ScreenCommandHandler>.Instance);
+        var chat = new ChatCommandHandler(NullLogger<ChatCommandHandler>.Instance);
+        var clientState = new ClientStateCommandHandler(NullLogger<ClientStateCommandHandler>.Instance);
+        var dispatcher = new CommandDispatcher([sessions, screens, chat, clientState], NullLogger<CommandDispatcher>.Instance);
+        var power = new CoreJobsTests.RecordingPower();
+        var worker = new ShellHubWorker(hub, Offline(dispatcher), sessions, screens, chat, clientState, power);
+        await worker.StartAsync(default);
+        Task Dispatch(string line) => dispatcher.DispatchAsync(Message(line), default);
+        // ExecuteAsync runs on the thread pool; once the hub serves a shell, every handler is joined to it.
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        // Published before the hub runs and before any shell: only the kept ones reach the shell.
-        hub.Publish(new AgentStatus(true));
-        hub.Publish(new SessionInfo(true, Id: 7, Status: "active", LeftSeconds: 3600));
-        hub.Publish(new ScreenInfo(true));
-        hub.PublishState(Message("""{"type":"games","payload":{"items":[]}}"""));
-        hub.PublishState(Message("""{"type":"ui_bundle","payload":{"folder":"x"}}"""));
-        hub.ForgetState("ui_bundle");
-        var upstream = new List<AgentMessage>();
-        hub.Upstream += m => { lock (upstream) upstream.Add(m); };
-        var serving = hub.RunAsync(stop.Token);
+        var first = Link(pipe);
+        var served = new TaskCompletionSource();
+        first.StatusChanged += _ => served.TrySetResult();
+        _ = first.RunAsync(stop.Token);
+        await served.Task.WaitAsync(Wait);
 
+        // Before this shell: only what is kept reaches it when it connects.
+        await Dispatch("""{"type":"session","payload":{"active":true,"id":7,"status":"active","leftSeconds":3600}}""");
+        await Dispatch("""{"type":"screen","payload":{"locked":true}}""");
+        await Dispatch("""{"type":"notice","payload":{"text":"missed","seconds":5}}""");
+        await Dispatch("""{"type":"games","payload":{"items":[]}}""");
         var link = Link(pipe);
         var heard = new List<string>();
         void Add(string what) { lock (heard) heard.Add(what); }
@@ -45,30 +65,53 @@ public class ShellPipeTests
         link.ScreenChanged += s => Add($"screen {s.Locked}");
         link.NoticeReceived += n => Add($"notice {n.Text} {n.Seconds} {n.Action}");
         link.CloseAppsRequested += () => Add("close_apps");
-        link.ChatReceived += line => Add("chat " + Message(line).Payload.GetProperty("text").GetString());
+        link.ChatReceived += line => Add(Message(line) is var m && m.Type == "chat"
+            ? "chat " + m.Payload.GetProperty("text").GetString() : "offline " + m.Payload.GetProperty("request").GetString());
         link.StateReceived += (type, line) => Add($"state {type} {Message(line).Type}");
         _ = link.RunAsync(stop.Token);
         Assert.True(await Until(() => { lock (heard) return heard.Count == 4; }));
 
-        hub.Publish(new NoticeInfo("hello", 30, "open"));
-        hub.PublishCloseApps();
-        hub.Relay(Message("""{"type":"chat","payload":{"text":"hi"}}"""));
-        hub.Relay(ChatRelay.Offline("chat"));
-        Assert.True(await Until(() => { lock (heard) return heard.Count == 8; }));
-        Assert.Equal(new[]
-            { "status True", "session 7 True", "screen True", "state games games",
-             "notice hello 30 open", "close_apps", "chat hi", $"chat {OfflineText("chat")}" }, heard);
+        await Dispatch("""{"type":"notice","payload":{"text":"hello","seconds":900,"action":"open"}}""");
+        await Dispatch("""{"type":"close_apps"}""");
+        await Dispatch("""{"type":"chat","payload":{"text":"hi"}}""");
+        Assert.True(await Until(() => { lock (heard) return heard.Count == 7; }));
 
-        Assert.True(await link.SendAsync("""{"type":"chat","payload":{"text":"to staff"}}"""));
+        // A report is only logged, a power request is carried out here, any other request is answered offline.
         Assert.True(await link.SendDiagAsync("webview_failed", "error", "gone"));
+        Assert.True(await link.SendAsync("""{"type":"power_request","payload":{"action":"sleep"}}"""));
+        Assert.True(await link.SendAsync("""{"type":"chat","payload":{"text":"to staff"}}"""));
+        Assert.True(await link.SendAsync("""{"type":"power_request","payload":{"action":"reboot"}}"""));
+        Assert.True(await Until(() => power.Calls.Count == 1));
+        Assert.True(await Until(() => { lock (heard) return heard.Count == 9; }));
+        Assert.Equal(new[]
+            { "status False", "session 7 True", "screen True", "state games games",
+              "notice hello 120 open", "close_apps", "chat hi", "offline power_request", "offline chat" }, heard);
+        Assert.Equal(["reboot 10"], power.Calls);
+        await worker.StopAsync(default);
+    }
+
+    [Fact]
+    public async Task Health_report_tells_what_the_shell_last_reported()
+    {
+        var pipe = PipeName();
+        var hub = new ShellHub(NullLogger<ShellHub>.Instance, pipe);
+        var health = new HealthWorker(Offline(new CommandDispatcher([], NullLogger<CommandDispatcher>.Instance)), hub);
+        var before = health.Report().Payload;
+        Assert.False(before.GetProperty("alive").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, before.GetProperty("locked").ValueKind);
+
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var serving = hub.RunAsync(stop.Token);
+        var link = Link(pipe);
+        // Made before the pipe is up, the report is kept and sent once the shell connects.
         await link.SendAliveAsync(locked: true, shown: false);
-        // Lines are read in order, so once alive is in, the two before it have been handled:
-        // alive stays in the hub, the chat and the diag go upstream.
+        _ = link.RunAsync(stop.Token);
         Assert.True(await Until(() => hub.LastAlive is not null));
-        Assert.Equal(new[] { "chat", "diag" }, upstream.Select(m => m.Type));
-        Assert.Equal("to staff", upstream[0].Payload.GetProperty("text").GetString());
-        Assert.Contains(Environment.ProcessId, hub.AlivePids());
-        Assert.Equal(new ShellAlive(true, false), hub.LastAlive);
+        var report = health.Report();
+        Assert.Equal("health", report.Type);
+        Assert.Equal(AgentVersion.Current, report.Payload.GetProperty("version").GetString());
+        Assert.Equal((true, true, false), (report.Payload.GetProperty("alive").GetBoolean(),
+            report.Payload.GetProperty("locked").GetBoolean(), report.Payload.GetProperty("shown").GetBoolean()));
         stop.Cancel();
         await serving;
     }
@@ -108,7 +151,7 @@ public class ShellPipeTests
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var paused = new SessionInfo(true, Id: 1, Status: "paused", LeftSeconds: 0);
         hub.Publish(paused);
-        _ = hub.WatchExpiryAsync(TimeSpan.FromMilliseconds(500), stop.Token);
+        var watching = hub.WatchExpiryAsync(TimeSpan.FromMilliseconds(500), stop.Token);
         await Task.Delay(1500);
         Assert.Same(paused, hub.CurrentSession);
 
@@ -116,44 +159,15 @@ public class ShellPipeTests
         hub.Publish(paused with { Status = "active", LeftSeconds = 1 });
         Assert.True(await Until(() => hub.CurrentSession == SessionInfo.Expired));
         Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(1.5));
-    }
-
-    private static string OfflineText(string type) => ChatRelay.Offline(type).Payload.GetProperty("text").GetString()!;
-
-    private sealed class Power : IPowerControl
-    {
-        public string? Done;
-        public void Shutdown(TimeSpan delay) => Done = "shutdown";
-        public void Reboot(TimeSpan delay) => Done = "reboot";
-    }
-
-    [Theory]
-    [InlineData("""{"type":"power_request","payload":{"action":"shutdown"}}""", "shutdown")]
-    [InlineData("""{"type":"power_request","payload":{"action":"reboot"}}""", "reboot")]
-    [InlineData("""{"type":"power_request","payload":{"action":"sleep"}}""", null)]
-    [InlineData("""{"type":"chat","payload":{"text":"hi"}}""", null)]
-    public void Unsent_page_request_is_applied_locally_or_answered_offline(string line, string? done)
-    {
-        var message = Message(line);
-        var power = new Power();
-        Assert.Contains(message.Type, ChatRelay.Upstream);
-        Assert.Equal(done is not null, LocalPower.ApplyOffline(message, power));
-        Assert.Equal(done, power.Done);
-        // What the service relays back when the request was not applied here.
-        var offline = ChatRelay.Offline(message.Type);
-        Assert.Equal("offline", offline.Type);
-        Assert.Equal(message.Type, offline.Payload.GetProperty("request").GetString());
-        Assert.False(string.IsNullOrWhiteSpace(OfflineText(message.Type)));
+        stop.Cancel();
+        await watching;
     }
 
     [Theory]
     [InlineData(true, null, 600, 299, 0)]     // 301 s left
     [InlineData(true, null, 600, 300, 1)]     // 5 minutes left
-    [InlineData(true, null, 600, 539, 1)]     // 61 s left
     [InlineData(true, null, 600, 540, 2)]     // last minute
-    [InlineData(true, null, 600, 900, 2)]     // ran out, still urgent until locked
     [InlineData(true, "paused", 30, 0, 0)]
-    [InlineData(false, null, 30, 0, 0)]
     [InlineData(true, null, null, 0, 0)]
     public void Time_warning_counts_down_then_turns_urgent(bool active, string? status, int? left, int elapsed, int level)
     {

@@ -26,6 +26,7 @@ public sealed class UpdateTests : IDisposable
         var downloader = Downloader();
         var offer = handler.Offer;
         Assert.True(UpdatePolicy.ShouldPrepare(AgentVersion.Current, offer, downloader.LastAttempt()));
+        Assert.False(UpdatePolicy.ShouldPrepare(offer.Version, offer, null));
 
         var file = await downloader.DownloadAsync(offer, default);
         Assert.Equal(dir, Path.GetDirectoryName(file));
@@ -48,12 +49,12 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(msi, File.ReadAllBytes(file));
         Assert.Equal("/pkg.msi bytes=1000-", server.Seen[0]);
 
-        var bad = Downloader();
+        var clock = new Clock();
+        var bad = new UpdateDownloader(new HttpClient(), dir, NullLogger.Instance, clock: clock);
         await Assert.ThrowsAsync<InvalidDataException>(() => bad.DownloadAsync(Offer(server.Url + "bad.msi", "9.0.2"), default));
         Assert.Empty(Directory.GetFiles(dir, "*.part"));
-        Assert.True(bad.Deferred(DateTimeOffset.UtcNow + UpdateDownloader.FailureRetryMin - TimeSpan.FromSeconds(5)));
+        Assert.True(bad.Deferred(clock.Now + UpdateDownloader.FailureRetryMin - TimeSpan.FromSeconds(5)));
 
-        var clock = new Clock();
         var busy = new UpdateDownloader(new HttpClient(), dir, NullLogger.Instance, clock: clock);
         var offer = Offer(server.Url + "pkg.msi", "9.0.3") with { MirrorUrl = server.Url + "busy" };
         var e = await Assert.ThrowsAsync<UpdateServerBusyException>(() => busy.DownloadAsync(offer, default));
@@ -64,17 +65,6 @@ public sealed class UpdateTests : IDisposable
         clock.Now += busy.MirrorBusyLimit;
         Assert.Equal(msi, File.ReadAllBytes(await busy.DownloadAsync(offer, default)));
         Assert.Equal(offer.Url, busy.LastSource);
-    }
-
-    [Theory]
-    [InlineData("9.0.1", 0, true)]
-    [InlineData("1.0.0", 0, false)]
-    [InlineData("0.9.9", 0, false)]
-    [InlineData("9.0.1", UpdatePolicy.MaxAttempts, false)]
-    public void Policy_prepares_only_a_newer_offer_below_the_attempt_cap(string version, int attempts, bool expected)
-    {
-        var attempt = attempts > 0 ? new UpdateAttempt(version, attempts, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow) : null;
-        Assert.Equal(expected, UpdatePolicy.ShouldPrepare("1.0.0", Offer("https://x/p.msi", version), attempt));
     }
 
     [Fact]

@@ -43,8 +43,9 @@ public sealed class ShellHubWorker(
     {
         // A message that was sent needs no local handling.
         var sent = await client.SendAsync(message);
-        // Shell-UI preferences that could not be sent are dropped without a notice.
-        if (sent || message.Type is "game_icon" or "ui_state") return;
+        // Shell-UI preferences and the shell's own reports that could not be sent are dropped
+        // without a notice; the hub has already logged a report.
+        if (sent || message.Type is "game_icon" or "ui_state" or "diag") return;
 
         // Cloud unreachable: act locally where possible, otherwise tell the shell.
         if (LocalPower.ApplyOffline(message, power)) return;

@@ -92,8 +92,12 @@ public sealed class AgentConfigStore
     /// </summary>
     public void Write(string? serverUrl, string? agentKey)
     {
-        using RegistryKey key = root.CreateSubKey(subKey, writable: true)
-                                ?? throw new InvalidOperationException($"Cannot create {subKey}");
+        using (root.CreateSubKey(subKey, writable: true)
+               ?? throw new InvalidOperationException($"Cannot create {subKey}")) { }
+        // SetAccessControl changes the DACL through this handle, so it needs the change-permissions right.
+        using RegistryKey key = root.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                                    RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions)
+                                ?? throw new InvalidOperationException($"Cannot open {subKey}");
         // The ACL is applied on every write, so a key that already existed also gets its
         // permissions reset.
         if (protect)
