@@ -250,12 +250,13 @@ public sealed class WindowsGameProcesses : IGameProcesses {
         foreach (var adopted in entry.Adopted) adopted.Dispose();
     }
 
-    /// <summary>Root pid plus everything currently in the launch's job (the root is added itself, since assignment may
-    /// have failed).</summary>
+    /// <summary>Root pid, adopted pids, plus everything currently in the launch's job (the root and adopted processes
+    /// are added themselves, since assignment may have failed).</summary>
     private static HashSet<uint> Pids(Launched l)
     {
-        // The root is always included, even when there is no job or assignment failed.
+        // The root and adopted processes are always included, even when there is no job or assignment failed.
         var pids = new HashSet<uint> { (uint)l.Process.Id };
+        foreach (var adopted in l.Adopted) pids.Add((uint)adopted.Id);
         if (l.Job == nint.Zero) return pids;
         // Example: on 64-bit the buffer is 8 + 256 × 8 = 2056 bytes. Ids beyond 256 are not read.
         const int max = 256;
