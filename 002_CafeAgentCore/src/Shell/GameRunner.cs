@@ -48,9 +48,8 @@ public sealed class GameRunner
     public int Launch(GameEntry game)
     {
         var existing = running.FirstOrDefault(r => r.GameId == game.Id && processes.IsAlive(r.Launch));
-        // A tracked entry whose process has died does not block a new start, nor hides a live one
-        // behind it; the stale entry stays in the list until Refresh drops it, so briefly two
-        // entries can share a game id.
+        // A tracked entry whose process has died does not block a new start; the stale entry stays
+        // in the list until Refresh drops it, so briefly two entries can share a game id.
         if (existing is not null)
         {
             processes.Focus(existing.Launch);

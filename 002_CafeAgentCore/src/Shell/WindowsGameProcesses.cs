@@ -254,7 +254,7 @@ public sealed class WindowsGameProcesses : IGameProcesses {
     /// are added themselves, since assignment may have failed).</summary>
     private static HashSet<uint> Pids(Launched l)
     {
-        // The root and adopted processes are always included, even when there is no job or assignment failed.
+        // The root is always included, even when there is no job or assignment failed.
         var pids = new HashSet<uint> { (uint)l.Process.Id };
         foreach (var adopted in l.Adopted) pids.Add((uint)adopted.Id);
         if (l.Job == nint.Zero) return pids;
