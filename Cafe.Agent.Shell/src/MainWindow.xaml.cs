@@ -710,7 +710,7 @@ public partial class MainWindow : System.Windows.Window
                 link.SendDiagAsync("webview_failed", "error",
                     "WebView2 browser процесс унасан — Shell дахин асна"),
                 Task.Delay(TimeSpan.FromSeconds(1)));
-            Environment.Exit(3);
+            Environment.Exit(ShellExitCodes.WebViewBrowserFailed);
             break;
         }
     }

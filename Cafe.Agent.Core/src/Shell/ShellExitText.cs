@@ -19,14 +19,14 @@ public static class ShellExitText
 
     /// Windows-оос гарч байх үед shell эхэлж чадаагүйгээс үүдсэн гаралт мөн үү:
     /// exit -1073741205 (0xC000026B).
-    public static bool IsLogoff(ShellExit? exit) => exit?.ExitCode == unchecked((int)0xC000026B);
+    public static bool IsLogoff(ShellExit? exit) => exit?.ExitCode == unchecked((int)ShellExitCodes.LogoffInProgress);
 
     /// Exit code-ын хүний ойлгомжтой нэг мөрийн тайлбар; танигдаагүй кодод null.
     public static string? Meaning(int exitCode) => (uint)exitCode switch
     {
         0          => "өөрөө хэвийн хаагдсан",
         1          => "алдаатай гарсан эсвэл Task Manager-аар хаасан",
-        3          => "WebView2 browser процесс унасан",
+        ShellExitCodes.WebViewBrowserFailed => "WebView2 browser процесс унасан",
         0xFFFFFFFF => "хүчээр хаасан (Kill)",
         0xE0434352 => ".NET алдаа (unhandled exception)",
         0xC0000005 => "санах ойн алдаа (access violation)",
@@ -36,7 +36,7 @@ public static class ShellExitText
         0xC000013A => "Ctrl+C эсвэл Windows-оос гарах үед хаагдсан",
         0xC0000142 => "эхлэхдээ DLL ачаалж чадсангүй",
         0x40010004 => "гаднаас дуусгасан (Windows-оос гарах, унтрах эсвэл өөр програм)",
-        0xC000026B => "Windows-оос гарч байх үед эхэлж чадсангүй",
+        ShellExitCodes.LogoffInProgress => "Windows-оос гарч байх үед эхэлж чадсангүй",
         0xC0000006 => "дискнээс уншиж чадсангүй (in-page error)",
         _          => null,
     };
