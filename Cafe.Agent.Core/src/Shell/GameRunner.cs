@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
 
 namespace Cafe.Agent.Core.Shell;
@@ -149,7 +150,7 @@ public sealed class GameRunner
         // Each save snapshots the live processes, so the store reflects the current list, and an
         // empty list saves an empty set.
         saved.AddRange(running.Select(r => new SavedGame(r.GameId, r.Title, processes.Snapshot(r.Launch))));
-        store.Save(new InstanceStore<SavedGame>(saved));
+        store.Save(new ReadOnlyCollection<SavedGame>(saved));
     }
 
     /// <summary>
