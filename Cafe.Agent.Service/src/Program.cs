@@ -16,7 +16,7 @@ if (OperatingSystem.IsWindows() && ConfigureCommand.Matches(args))
         args,
         AgentConfigStore.Machine(),
         KioskLockdown.Machine(),
-        () => RestartAgentService(),
+        RestartAgentService,
         GuardTaskRegistry.Remove);
 }
 
@@ -57,12 +57,11 @@ if (OperatingSystem.IsWindows())
 var builder = Host.CreateApplicationBuilder(args);
 
 // The agent's writable state lives under ProgramData.
-var corp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CafeAgent");
-var agentJson = Path.Combine(corp, "agent.json");
+var agentJson = Path.Combine(AgentPaths.Root, "agent.json");
 
 // Tighten ProgramData\CafeAgent. Soft-fail: a running agent must never
 // crash because the tightening could not be applied.
-try { if (OperatingSystem.IsWindows()) ProtectedFolder.Ensure(corp, true); }
+try { if (OperatingSystem.IsWindows()) ProtectedFolder.Ensure(AgentPaths.Root, true); }
 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 
 // Only an admin-owned agent.json is trusted; a non-admin could plant or replace it.
