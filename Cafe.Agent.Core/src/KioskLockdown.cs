@@ -53,11 +53,11 @@ public sealed class KioskLockdown(RegistryKey machine, string subKey, IUserHives
             try
             {
                 using var hive = hives.Open(sid);
-                foreach (var (name, value) in Rules)
+                foreach (var (key, name) in Rules)
                 {
-                    using var policy = hive.Root.CreateSubKey(Policies + name, writable: true);
-                    if (kiosk) policy.SetValue(value, 1, RegistryValueKind.DWord);
-                    else policy.DeleteValue(value, throwOnMissingValue: false);
+                    using var policy = hive.Root.CreateSubKey(Policies + key, writable: true);
+                    if (kiosk) policy.SetValue(name, 1, RegistryValueKind.DWord);
+                    else policy.DeleteValue(name, throwOnMissingValue: false);
                 }
                 written++;
             }

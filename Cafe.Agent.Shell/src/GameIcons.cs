@@ -21,8 +21,8 @@ public static class GameIcons
     /// </summary>
     public static string? DataUrl(string path)
     {
-        var info = new FileInfo();
-        if (SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf<FileInfo>(), ShgfiIcon | ShgfiLargeIcon) == 0
+        var info = new ShFileInfo();
+        if (SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf<ShFileInfo>(), ShgfiIcon | ShgfiLargeIcon) == 0
             || info.Icon == nint.Zero) return null;
         try
         {
@@ -47,7 +47,7 @@ public static class GameIcons
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct FileInfo
+    private struct ShFileInfo
     {
         public nint Icon;
         public int IconIndex;
@@ -57,7 +57,7 @@ public static class GameIcons
     }
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint SHGetFileInfo(string path, uint attributes, ref FileInfo info, uint size, uint flags);
+    private static extern nint SHGetFileInfo(string path, uint attributes, ref ShFileInfo info, uint size, uint flags);
 
     [DllImport("user32.dll")]
     private static extern bool DestroyIcon(nint icon);

@@ -91,7 +91,7 @@ public sealed class AgentClient(
         Uri server = Server(options.ServerUrl);
         Uri uri = new UriBuilder(new Uri(server, "api/agent/ws"))
         {
-            Scheme = server.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
+            Scheme = server.Scheme == Uri.UriSchemeHttps ? Uri.UriSchemeWss : Uri.UriSchemeWs,
         }.Uri;
         using WebSocket ws = await connect(uri, token, ct);
         try
