@@ -10,10 +10,9 @@ using Cafe.Agent.Core.Shell;
 namespace Cafe.Agent.Shell;
 
 /// <summary>
-/// The companion's voice — a floating, click-through pill that stacks under the
-/// balloon, for the words that need no click (GeminiCli.md §12.1). It never
-/// takes focus or eats input: every click goes straight to what is underneath,
-/// because it is decoration and never the author.
+/// A floating, click-through pill for the words that need no click: the time
+/// warning, and under it the notice. It never takes focus or eats input: every
+/// click goes straight to what is underneath.
 /// </summary>
 internal sealed class OverlayWindow : Window
 {
@@ -97,10 +96,10 @@ internal sealed class OverlayWindow : Window
         SourceInitialized += (_, _) => MakeClickThrough(new WindowInteropHelper(this).Handle);
     }
 
-    /// <summary>Where the pill's bottom edge is, or null while it is hidden: the balloon stacks under it.</summary>
-    public double? Bottom => IsVisible ? Top + ActualHeight : (double?)null;
+    /// <summary>Where the pill's bottom edge is, or null while it is hidden: the notice pill stacks under it.</summary>
+    public double? Bottom => IsVisible ? Top + ActualHeight : null;
 
-    /// <summary>The pill can change colour exactly as the balloon does — amber, red, and blue.</summary>
+    /// <summary>The pill takes the colour it is given: amber, red, or blue.</summary>
     public void Show(string value, Color color)
     {
         text.Text = value;
@@ -143,7 +142,7 @@ internal sealed class OverlayWindow : Window
     }
 
     /// <summary>
-    /// One chime (GeminiCli.md §12.2): a soft one, or the loud one when it is urgent.
+    /// One chime: a soft one, or the loud one when it is urgent.
     /// </summary>
     public static void Chime(bool urgent)
     {
@@ -173,8 +172,8 @@ internal sealed class OverlayWindow : Window
 
     /// <summary>
     /// Take the window's extended style to: transparent to the mouse (so a click passes through
-    /// to what is underneath), never activated (so the companion never steals focus), and out
-    /// of the alt-tab list. This is what keeps it a companion rather than a distraction.
+    /// to what is underneath), never activated (so the pill never steals focus), and out
+    /// of the alt-tab list.
     /// </summary>
     private static void MakeClickThrough(nint handle)
     {
