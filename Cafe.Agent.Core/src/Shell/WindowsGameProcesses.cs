@@ -99,7 +99,7 @@ public sealed class WindowsGameProcesses : IGameProcesses {
         var start = StartInfoFor(game);
         // Only on the retry; it affects the child's environment, not the agent's.
         if (runAsInvoker) start.Environment["__COMPAT_LAYER"] = "RunAsInvoker";
-        return Process.Start(start!) ?? throw new InvalidOperationException("Could not start " + game.ExePath);
+        return Process.Start(start) ?? throw new InvalidOperationException("Could not start " + game.ExePath);
     }
 
     /// <summary>
@@ -234,7 +234,7 @@ public sealed class WindowsGameProcesses : IGameProcesses {
         }
         // Used when there is no job, or for adopted processes. Kill errors for processes that are
         // already gone are ignored.
-        foreach (var process in entry.Adopted.Count > 0 ? entry.Adopted : (IReadOnlyList<Process>)new[] { entry.Process })
+        foreach (var process in entry.Adopted.Count > 0 ? entry.Adopted : new[] { entry.Process })
         {
             try { process.Kill(entireProcessTree: true); }
             catch (Exception e) when (e is Win32Exception or InvalidOperationException) { }
@@ -264,8 +264,7 @@ public sealed class WindowsGameProcesses : IGameProcesses {
         var buffer = Marshal.AllocHGlobal(length);
         try
         {
-            var b = buffer;
-            if (QueryInformationJobObject(l.Job, JobObjectBasicProcessIdList, b, length, nint.Zero))
+            if (QueryInformationJobObject(l.Job, JobObjectBasicProcessIdList, buffer, length, nint.Zero))
             {
                 // The second DWORD is the count of ids actually written to the list.
                 var assigned = Marshal.ReadInt32(buffer, 4);
