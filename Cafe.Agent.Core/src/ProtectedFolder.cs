@@ -4,8 +4,7 @@ using System.Security.Principal;
 namespace Cafe.Agent.Core;
 
 /// <summary>
-/// The agent directories — both machine-wide (ProgramData) and the per-user
-/// toast inbox under LocalAppData — must not inherit write access from
+/// The agent directories under ProgramData must not inherit write access from
 /// Users. Whoever may write there can run code in a context that receives
 /// remote push, so only Administrators and SYSTEM write; Users may at most
 /// read and execute. Used on install and on every start, so an existing
@@ -14,7 +13,7 @@ namespace Cafe.Agent.Core;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public static class ProtectedFolder
 {
-    /// <summary>usersRead: agent data folders need reading (logs, crash records); private inboxes do not.</summary>
+    /// <summary>usersRead: agent data folders need reading (logs, crash records, UI bundles); the updates folder does not.</summary>
     public static void Ensure(string path, bool usersRead)
     {
         // Creates the directory if absent and does nothing if it exists, so Ensure works on

@@ -3,15 +3,15 @@ using System.Text.Json.Nodes;
 
 namespace Cafe.Agent.Core.Shell;
 
-/// <summary>One running game: the Launch handle the PWA targets, the game id it was started from, and the title.</summary>
+/// <summary>One running game: the Launch handle the page targets, the game id it was started from, and the title.</summary>
 public sealed record RunningGame(int Launch, long GameId, string Title);
 
 /// <summary>
-/// Runs games from the library as child processes and tracks each until it ends — what lets the PWA
+/// Runs games from the library as child processes and tracks each until it ends — what lets the page
 /// start a game, switch to it, end it, or send it all to the taskbar.
 ///
 /// A game that's already running is focused rather than launched a second time — a second instance
-/// of the same tool is never what the PWA means by starting it.
+/// of the same tool is never what the page means by starting it.
 /// </summary>
 public sealed class GameRunner
 {
