@@ -217,9 +217,7 @@ public sealed partial class UpdateDownloader
         }
     }
 
-    private sealed record MirrorBusy(string Version, DateTimeOffset Since, DateTimeOffset RetryAt)
-    {
-    }
+    private sealed record MirrorBusy(string Version, DateTimeOffset Since, DateTimeOffset RetryAt);
 
     private static bool DefaultTrust(string file)
     {

@@ -21,7 +21,7 @@ public static class UiSelection
     /// at least as new as the floor.
     /// </summary>
     public static bool Compatible(UiVersionInfo ui, string agentVersion)
-        => string.IsNullOrEmpty(ui.MinAgent) || AgentVersion.Compare(agentVersion, ui.MinAgent!) >= 0;
+        => string.IsNullOrEmpty(ui.MinAgent) || AgentVersion.Compare(agentVersion, ui.MinAgent) >= 0;
 
     /// <summary>
     /// Whether a swap to the bundle should happen at all: strictly newer, usable

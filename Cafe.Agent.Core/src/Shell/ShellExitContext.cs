@@ -51,7 +51,7 @@ public sealed record ShellExitContext(
     {
         if (string.IsNullOrWhiteSpace(process)) return null;
         // Whatever follows " (" is the process id and is cut; a name without it is kept whole.
-        string name   = process!.Split(" (", 2)[0].Trim();
+        string name   = process.Split(" (", 2)[0].Trim();
         // LastIndexOf returns -1 when there is no backslash, so the slice starts at 0 and a bare
         // file name passes through.
         name = CleanTitle(name[(name.LastIndexOf('\\') + 1)..]);
