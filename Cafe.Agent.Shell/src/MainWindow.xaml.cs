@@ -137,12 +137,12 @@ public partial class MainWindow : System.Windows.Window
                 OverlayWindow.Chime(warning.Urgent);
             // Overlays appear only when the menu itself is not active or a game is running, since
             // the page can show them itself otherwise.
-            var preview = runner.Running.Count > 0 || !IsActive;
-            if (warning is not null && preview)
+            var showOverlays = runner.Running.Count > 0 || !IsActive;
+            if (warning is not null && showOverlays)
                 this.warning.Show(warning.Text, warning.Urgent
                     ? OverlayWindow.Urgent : OverlayWindow.Warning);
             else this.warning.Dismiss();
-            if (!mode.Locked && preview &&
+            if (!mode.Locked && showOverlays &&
                 notice.Text(sinceStart.Elapsed) is { } message)
                 noticeWindow.Show(message, OverlayWindow.Message);
             else noticeWindow.Dismiss();
